@@ -1,0 +1,42 @@
+using System;
+using System.Globalization;
+using System.Windows.Media;
+using App.Strings;
+using App.Verification;
+
+namespace OctopusScanner;
+
+/// <summary>
+/// A timestamped log entry. The <see cref="At"/> timestamp is captured at entry
+/// creation time; <see cref="Text"/> is the message shown to the user.
+/// </summary>
+public sealed class LogEntry(DateTimeOffset at, string text, LogType t)
+{
+    /// <summary>
+    /// Invariant culture keeps timestamp text the same whatever the user's locale.
+    /// </summary>
+    private static readonly CultureInfo nt = CultureInfo.InvariantCulture;
+    public DateTimeOffset At => at;
+    public string Text   => text;
+    public LogType Type => t;
+
+    public string Timestamp => at.ToString(StringTable.LazyString1(), nt);
+
+    public string IsoTimestamp => at.ToString(StringTable.LazyString2(), nt);
+
+    /// <summary>
+    /// Brushes are resolved once at construction, from the entry's type.
+    /// </summary>
+    public Brush MsgBrush { get; } = Theme.GetBrush(Theme.LogColor(t));
+    public Brush TsBrush  { get; } = Theme.GetBrush(Theme.DisabledText());
+
+    /// <summary>
+    /// Text read out for this entry: its type followed by its message.
+    /// </summary>
+    public string A11yName => $"{Type}{StringTable.LazyString3()}{Text}";
+
+    /// <summary>
+    /// Controls that render items through ToString show the spoken label text.
+    /// </summary>
+    public override string ToString() => A11yName;
+}
