@@ -421,6 +421,19 @@ public static class Achievements
     /// <summary>The user ended the scan.</summary>
     public static void ScanCancelled(int elapsedS)
     {
+        List<AchievementDef> newly = new();
+        lock (Gate)
+        {
+            Flush();
+            // A cancelled scan has no result, so its per-scan state is dropped here; its time
+            // still counts toward the running total.
+            ScanPeakMb = 0; ScanResistance = false; ScanCsvFallback = false;
+            if (!_enabled) return;
+            Stats[StringTable.LazyString33()] = Stats.GetValueOrDefault(StringTable.LazyString33()) + Math.Max(elapsedS, 0);
+            if (Stats[StringTable.LazyString33()] >= 10000) Earn(StringTable.LazyString52(), newly);
+            Save();
+        }
+        FireUnlocked(newly);
     }
 
     /// <summary>Parses the key=value scan summary line and scores the finished scan.</summary>

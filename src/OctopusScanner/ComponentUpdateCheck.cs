@@ -342,7 +342,7 @@ public static class ComponentUpdateCheck {
 		// Sorting by ordinal name keeps the order independent of which fetch finished first.
 		List<ComponentStatus> components = Registry.Select(r => ComponentStatus.Evaluate(r, policy)).OrderBy(a => a.Name, StringComparer.Ordinal).ToList();
 		Components = components;
-		Dependencies = components.Where(a => a.Target != null).Select(a => new ComponentUpdateFinding(a.Name, a.Installed, a.Target, a.TargetIsMajor)).ToList();
+		Dependencies = components.Where(a => a.Target.Length > 0).Select(a => new ComponentUpdateFinding(a.Name, a.Installed, a.Target, a.TargetIsMajor)).ToList();
 
 		// The first release which is old enough under the policy's cutoff.
 		DateTimeOffset cutoff = policy.Cutoff;
@@ -571,7 +571,7 @@ public static class ComponentUpdateCheck {
 		} else {
 			string summary = $"{StringTable.GetString1725()}{fetched.Count}{StringTable.GetText1071()}{expected}{StringTable.GetString1726()}"
 				+ $"{Dependencies.Count}{StringTable.GetString1727()}{Dependencies.Count(f => f.OutsideRange)}{StringTable.GetString1728()}"
-				+ $"{Components.Count(c => c.WaitingVersion != null)}{StringTable.GetString1729()}";
+				+ $"{Components.Count(c => c.WaitingVersion.Length > 0)}{StringTable.GetString1729()}";
 			if (missing > 0) {
 				summary += $"{StringTable.LazyString202()}{missing}{StringTable.GetString1730()}";
 			}

@@ -27,7 +27,7 @@ public sealed class ScannerWindow : Window
     #region (ScannerWindow) CompatibilityScripts
 
     // Denies the Notification API to pages.
-    private const string InitialCompatibilityScriptSource =
+    internal const string InitialCompatibilityScriptSource =
         "(function(){" +
         "function N(){};" +
         "N.permission='denied';" +
@@ -36,7 +36,7 @@ public sealed class ScannerWindow : Window
         "})();";
 
     // Applies a no-referrer policy to each document.
-    private const string StrictReferrerCompatibilityScriptSource =
+    internal const string StrictReferrerCompatibilityScriptSource =
         "(function(){try{var m=document.createElement('meta');" +
         "m.name='referrer';m.content='no-referrer';" +
         "(document.head||document.documentElement).appendChild(m);}catch(e){}})();";

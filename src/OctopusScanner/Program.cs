@@ -1,0 +1,20 @@
+using System.Diagnostics;
+using System.Windows;
+
+namespace OctopusScanner;
+
+public static class Program
+{
+    /// <summary>
+    /// Opens the scanner's web interface, given as the first argument, in the main window.
+    /// </summary>
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        Achievements.AppLaunched(typeof(Program).Assembly.GetName().Version!.ToString());
+        string url = args[0];
+        Application app = new();
+        app.Exit += (_, _) => Achievements.FlushPendingSave();
+        app.Run(new ScannerWindow(url, null, openInBrowser: () => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose()));
+    }
+}
