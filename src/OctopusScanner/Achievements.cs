@@ -96,7 +96,7 @@ public static class Achievements
     /// <summary>True once the secret code has been completed.</summary>
     public static bool SecretUnlocked { get { lock (Gate) { Flush(); return _secretUnlocked; } } }
     /// <summary>
-    /// Per-scan state, held only in memory and guarded by Gate; cleared by ScanStarted and after
+    /// Per-scan state, held only in memory and guarded by Gate; cleared by ScanStarted, a cancel and after
     /// each result.
     /// </summary>
     private static double ScanPeakMb;

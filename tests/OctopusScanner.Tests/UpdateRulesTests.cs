@@ -1,4 +1,4 @@
-using OctopusScanner;
+using App.Strings;
 
 namespace OctopusScanner.Tests;
 
@@ -26,8 +26,8 @@ public class UpdateRulesTests
         Assert.Equal(UpdatePolicy.DefaultWaitDays, UpdatePolicy.Migrate(3));
         Assert.Equal(UpdatePolicy.DefaultWaitDays, UpdatePolicy.Migrate(9));
         Assert.Equal(30, UpdatePolicy.Migrate(30));
-        Assert.NotEqual(UpdatePolicy.WaitLabel(7)[1..], UpdatePolicy.WaitLabel(14)[2..]);
-        Assert.StartsWith("7", UpdatePolicy.WaitLabel(7));
+        Assert.Equal($"7{StringTable.LazyString279()}", UpdatePolicy.WaitLabel(7));
+        Assert.Equal($"14{StringTable.LazyString280()}", UpdatePolicy.WaitLabel(14));
     }
 
     [Fact]
