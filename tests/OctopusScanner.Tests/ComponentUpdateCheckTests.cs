@@ -37,8 +37,8 @@ public sealed class ComponentUpdateCheckTests : IDisposable
         Directory.Delete(modules, true);
     }
 
-    static string Released(double daysAgo) => DateTimeOffset.UtcNow.AddDays(-daysAgo).ToString("yyyy-MM-dd'T'HH:mm:sszzz");
-    static string Ago(double days) => DateTimeOffset.UtcNow.AddDays(-days).ToString("o");
+    static string Released(double daysAgo) => ComponentUpdateCheck.DaysAgo(daysAgo).ToString("yyyy-MM-dd'T'HH:mm:sszzz");
+    static string Ago(double days) => ComponentUpdateCheck.DaysAgo(days).ToString("o");
 
     void Manifest(string name, string text)
     {
@@ -150,7 +150,7 @@ public sealed class ComponentUpdateCheckTests : IDisposable
 public class ComponentStatusTests
 {
     static ComponentRegistryInfo Info(string installed, string latest, params (string version, double daysAgo)[] published) =>
-        new("pkg", installed, latest, published.ToDictionary(p => p.version, p => DateTimeOffset.UtcNow.AddDays(-p.daysAgo)));
+        new("pkg", installed, latest, published.ToDictionary(p => p.version, p => ComponentUpdateCheck.DaysAgo(p.daysAgo)));
 
     [Fact]
     public void TargetIsTheNewestAllowedReleaseOldEnoughAndOnlyAHeldReleaseAboveItWaits()
