@@ -13,6 +13,8 @@ public static class Program
     {
         Achievements.AppLaunched(typeof(Program).Assembly.GetName().Version!.ToString());
         string url = args[0];
+        // The node check fills what ForceUpdate reads; the window does not wait for it.
+        _ = ComponentUpdateCheck.CheckNodeOnly("node", new UpdatePolicy(UpdatePolicy.DefaultWaitDays, UpdateLevel.Minor), (message, _) => Trace.WriteLine(message));
         Application app = new();
         app.Exit += (_, _) => Achievements.FlushPendingSave();
         app.Run(new ScannerWindow(url, null, openInBrowser: () => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose()));
