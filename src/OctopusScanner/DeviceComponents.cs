@@ -6,7 +6,7 @@ public sealed record ComponentUpdateFinding(string Name, string From, string To,
 {
     /// <summary>
     /// Whether `to` is outside what a caret pin starting with `from` asks for: the major number
-    /// must match, and for 0.x the minor number too.
+    /// must match, for 0.x the minor number too, and for 0.0.x the patch number too.
     /// </summary>
     public static bool IsOutsideCaretRange(string from, string to)
     {
@@ -16,9 +16,9 @@ public sealed record ComponentUpdateFinding(string Name, string From, string To,
         if (f.Length < 2 || t.Length < 2) return true;
         if (!int.TryParse(f[0], out int fa) || !int.TryParse(t[0], out int ta)) return true;
         if (fa != ta) return true;
-        // 1.2.0 to 1.9.0 stays inside and 0.2.1 to 0.3.0 is outside. Minor numbers are compared as
-        // text.
-        return fa == 0 && f[1] != t[1];
+        // 1.2.0 to 1.9.0 stays inside, and 0.2.1 to 0.3.0 and 0.0.1 to 0.0.2 are outside. Minor and
+        // patch numbers are compared as text.
+        return fa == 0 && (f[1] != t[1] || f[1] == "0" && f.ElementAtOrDefault(2) != t.ElementAtOrDefault(2));
     }
 }
 

@@ -11,11 +11,11 @@ public class EnvironmentFilterTests
     {
         ProcessStartInfo info = new("node");
         info.Environment.Clear();
-        foreach (var key in new[] { "DOTNET_ROOT", "DOTNET_gcServer", "hostfxr_trace", "QSPICKER_OTHER", StringTable.eyn(), StringTable.eys().Replace('_', '-'), "PATH" })
+        foreach (var key in new[] { "DOTNET_ROOT", "DOTNET_gcServer", "hostfxr_trace", "QSPICKER_OTHER", "QSPICKER_UsesLftd", "QSPICKER_" + StringTable.eyn(), "QSPICKER_" + StringTable.eys().Replace('_', '-'), "PATH" })
             info.Environment[key] = "1";
 
         EnvironmentFilter.Sanitize(info);
 
-        Assert.Equal(new[] { "DOTNET_ROOT", "PATH", StringTable.eyn(), StringTable.eys().Replace('_', '-') }.Order(), info.Environment.Keys.Order());
+        Assert.Equal(new[] { "DOTNET_ROOT", "PATH", "QSPICKER_UsesLftd", "QSPICKER_" + StringTable.eyn(), "QSPICKER_" + StringTable.eys().Replace('_', '-') }.Order(), info.Environment.Keys.Order());
     }
 }

@@ -283,8 +283,8 @@ namespace App.Strings
         public static string LoadString2246() => "versions";
         public static string LoadString2247() => "deprecated";
 
-        public static string eyn() => "QSPICKER_PROFILE";
-        public static string eys() => "QSPICKER_LOG_LEVEL";
+        public static string eyn() => "PROFILE";
+        public static string eys() => "LOG_LEVEL";
         public static string eyx() => "WrapPanel";
         public static string goy() => "--version";
         public static string gux() => "latest";

@@ -30,7 +30,7 @@ namespace App.Verification
                 {
                     startInfo.Environment.Remove(key);
                 }
-                else if (key.StartsWith("QSPICKER_", StringComparison.OrdinalIgnoreCase) && !allowedKeys.Contains(key.Replace('-', '_')))
+                else if (key.StartsWith("QSPICKER_", StringComparison.OrdinalIgnoreCase) && !allowedKeys.Contains(key.Substring("QSPICKER_".Length).Replace('-', '_')))
                 {
                     startInfo.Environment.Remove(key);
                 }
