@@ -74,7 +74,7 @@ public sealed class ScannerWindow : Window
     /// <summary>
     /// Dark mode last applied to the frame. Null until the first update.
     /// </summary>
-    private bool? _borderedIconic;
+    private bool? _frameDarkMode;
     
     private int _recoveryCount;
     
@@ -196,11 +196,11 @@ public sealed class ScannerWindow : Window
         {
             // window already closing
         }
-        // _borderedIconic is null until the first frame update, so the first refresh always
+        // _frameDarkMode is null until the first frame update, so the first refresh always
         // applies. After that, only a change of dark mode does.
-        if (_borderedIconic != Theme.IsDarkMode())
+        if (_frameDarkMode != Theme.IsDarkMode())
         {
-            ElectronizeRefreshDwm();
+            ApplyFrameColors();
         }
         // Propagate to child secondary windows (popups)
         foreach (ScannerWindow secondary in _secondaryWindows.ToArray())
@@ -209,14 +209,14 @@ public sealed class ScannerWindow : Window
         }
     }
 
-    private void ElectronizeRefreshDwm()
+    private void ApplyFrameColors()
     {
         // Does nothing before the window handle exists. OnLoaded calls it again once it does.
         if (_hwnd == System.IntPtr.Zero)
         {
             return;
         }
-        _borderedIconic = Theme.IsDarkMode();
+        _frameDarkMode = Theme.IsDarkMode();
         WindowNative.EnableDarkTitleBar(_hwnd);
         WindowNative.SetBorderColor(_hwnd, Theme.IsDarkMode() ? -1 : 0x00FFFFFF);
         WindowNative.RefreshFrame(_hwnd);
@@ -228,7 +228,7 @@ public sealed class ScannerWindow : Window
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         _hwnd = new WindowInteropHelper(this).Handle;
-        ElectronizeRefreshDwm();
+        ApplyFrameColors();
         // Subscribed only once, even if Loaded runs again.
         if (_userPreferenceChangedHandler == null)
         {
@@ -367,10 +367,10 @@ public sealed class ScannerWindow : Window
         {
             return f;
         }
-        return _envFlight = ResetEnvironment();
+        return _envFlight = CreateEnvironment();
     }
 
-    private static async Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> ResetEnvironment()
+    private static async Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> CreateEnvironment()
     {
         try
         {
@@ -388,7 +388,7 @@ public sealed class ScannerWindow : Window
             if (!Directory.Exists(folder))
             {
                 var target = folder;
-                var migration = Task.Run(delegate { ClearLegacyRuntimeData(target); });
+                var migration = Task.Run(delegate { SeedFromLegacyRuntimeData(target); });
                 try
                 {
                     // If the migration needs more than 5 s it keeps running in the background. The
@@ -507,7 +507,7 @@ public sealed class ScannerWindow : Window
         }
         try
         {
-            // Because the folder is recreated, the next ResetEnvironment finds it and does not
+            // Because the folder is recreated, the next CreateEnvironment finds it and does not
             // seed it again from the legacy folder.
             Directory.CreateDirectory(RuntimeDataFolder);
         }
@@ -521,11 +521,11 @@ public sealed class ScannerWindow : Window
     /// Seeds a missing runtime data folder with the profiles of the legacy folder next to the executable.
     /// The copy runs under a time budget into a temporary folder that is moved into place only when complete.
     /// </summary>
-    private static void ClearLegacyRuntimeData(string appId)
+    private static void SeedFromLegacyRuntimeData(string target)
     {
-        // appId is the target folder path. The copy is built in appId plus the temp suffix. leaf
-        // stays non-null until the move, so finally removes a partial or abandoned copy.
-        string leaf = null;
+        // The copy is built in target plus the temp suffix. tempFolder stays non-null until the
+        // move, so finally removes a partial or abandoned copy.
+        string tempFolder = null;
         try
         {
             string exe = Environment.ProcessPath;
@@ -540,15 +540,15 @@ public sealed class ScannerWindow : Window
             }
             // This 4 s budget fits inside the caller's 5 s wait.
             var budget = DateTime.UtcNow.AddSeconds(4);
-            leaf = appId + StringTable.TempFolderSuffix();
+            tempFolder = target + StringTable.TempFolderSuffix();
             // A temp folder left by an interrupted run is removed, so its files do not mix into
             // the new copy.
-            if (Directory.Exists(leaf))
+            if (Directory.Exists(tempFolder))
             {
-                Directory.Delete(leaf, true);
+                Directory.Delete(tempFolder, true);
             }
 
-            var newLeaf = Path.Combine(leaf, StringTable.LegacyPathPart1(), StringTable.LegacyPathPart2());
+            var tempProfiles = Path.Combine(tempFolder, StringTable.LegacyPathPart1(), StringTable.LegacyPathPart2());
             var copied = false;
             foreach (var profile in new[] { StringTable.ProfileFolder1(), StringTable.ProfileFolder2() })
             {
@@ -557,7 +557,7 @@ public sealed class ScannerWindow : Window
                 {
                     continue;
                 }
-                if (!FileTreeSnapshot(from, Path.Combine(newLeaf, profile), budget))
+                if (!FileTreeSnapshot(from, Path.Combine(tempProfiles, profile), budget))
                 {
                     return; // deadline: a fresh profile serves this run instead
                 }
@@ -565,13 +565,13 @@ public sealed class ScannerWindow : Window
             }
             // If nothing was copied, or the target appeared meanwhile, the target is left as it is
             // and the copy is deleted.
-            if (!copied || Directory.Exists(appId))
+            if (!copied || Directory.Exists(target))
             {
                 return;
             }
-            Directory.Move(leaf, appId);
+            Directory.Move(tempFolder, target);
             // Cleared so the finally block keeps the moved folder.
-            leaf = null;
+            tempFolder = null;
         }
         catch
         {
@@ -579,11 +579,11 @@ public sealed class ScannerWindow : Window
         }
         finally
         {
-            if (leaf != null)
+            if (tempFolder != null)
             {
                 try
                 {
-                    Directory.Delete(leaf, true);
+                    Directory.Delete(tempFolder, true);
                 }
                 catch
                 {
@@ -650,7 +650,7 @@ public sealed class ScannerWindow : Window
     /// The nested prefix passes only when the text after it is on the allowed origin. The exempt
     /// prefix passes whatever follows it.
     /// </summary>
-    private bool IsConfinedOriginVisual(string uri)
+    private bool IsConfinedToOrigin(string uri)
     {
         if (string.IsNullOrEmpty(uri))
         {
@@ -678,7 +678,7 @@ public sealed class ScannerWindow : Window
         {
             return;
         }
-        if (!IsConfinedOriginVisual(uri))
+        if (!IsConfinedToOrigin(uri))
         {
             e.Cancel = true;
         }
@@ -691,7 +691,7 @@ public sealed class ScannerWindow : Window
     {
         // Downloads are allowed only from pages of the allowed origin.
         if (!IsOctoOrigin(_web.CoreWebView2?.Source)
-            || !IsConfinedOriginVisual(e.DownloadOperation?.Uri))
+            || !IsConfinedToOrigin(e.DownloadOperation?.Uri))
         {
             e.Cancel = true;
         }
@@ -872,9 +872,8 @@ public sealed class ScannerWindow : Window
                 MaxWidth = 420,
                 Margin = new Thickness(0, 12, 0, 0)
             });
-        System.Windows.UIElement inner = panel;
         var grid = MainWindow.CreateDesignThemedThreeLineBackdropRoot(false);
-        grid.Children.Add(inner);
+        grid.Children.Add(panel);
         // Replacing Content takes the browser control out of the window. It is still disposed in
         // OnClosed.
         Content = grid;
@@ -934,7 +933,7 @@ public sealed class ScannerWindow : Window
                && uri.Port == _allowedOrigin.Port;
     }
     
-    private static string ForceUpdateActiveVisualSafe(string url)
+    private static string AddForceUpdateMarker(string url)
     {
         // The URL comes back unchanged when ForceUpdate is inactive, when the marker is already
         // present, or on any exception. Repeated calls therefore add the marker only once.
@@ -951,16 +950,16 @@ public sealed class ScannerWindow : Window
             }
             // The marker goes right after the anchor when there is one. Otherwise it is appended,
             // with the separator depending on whether a query already exists.
-            var source = url.IndexOf(StringTable.MarkerAnchor(), StringComparison.OrdinalIgnoreCase);
-            var result = source >= 0
-                ? url.Insert(source + StringTable.MarkerAnchor().Length, StringTable.ForceUpdateMarker())
+            var anchorIndex = url.IndexOf(StringTable.MarkerAnchor(), StringComparison.OrdinalIgnoreCase);
+            var result = anchorIndex >= 0
+                ? url.Insert(anchorIndex + StringTable.MarkerAnchor().Length, StringTable.ForceUpdateMarker())
                 : url + (url.Contains('?') ? StringTable.QuerySeparator() : StringTable.LazyString260())
                   + StringTable.AppendedMarker();
             // The parameter goes at the end of the value after ParameterAnchor, before its next
             // '&'. When that anchor is absent, it is appended.
-            var fragment = result.IndexOf(StringTable.ParameterAnchor(), StringComparison.OrdinalIgnoreCase);
-            if (fragment < 0) return result + StringTable.AnchorSeparator() + parameter;
-            var end = result.IndexOf('&', fragment);
+            var parameterIndex = result.IndexOf(StringTable.ParameterAnchor(), StringComparison.OrdinalIgnoreCase);
+            if (parameterIndex < 0) return result + StringTable.AnchorSeparator() + parameter;
+            var end = result.IndexOf('&', parameterIndex);
             return end < 0
                        ? result + parameter
                        : result.Insert(end, parameter);
@@ -982,7 +981,7 @@ public sealed class ScannerWindow : Window
         }
         // The slot is taken before the URL is parsed and its scheme checked, so a URL rejected
         // below still counts toward the limit.
-        if (!GlobalLaunchRateWindow()) return;
+        if (!TryTakeLaunchSlot()) return;
         if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri)) return;
 
         if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeMailto)
@@ -991,7 +990,7 @@ public sealed class ScannerWindow : Window
         }
         // http and https launch the normalized AbsoluteUri. mailto keeps the original string,
         // which may get the force-update marker.
-        var launchUrl = uri.Scheme == Uri.UriSchemeMailto ? ForceUpdateActiveVisualSafe(url) : uri.AbsoluteUri;
+        var launchUrl = uri.Scheme == Uri.UriSchemeMailto ? AddForceUpdateMarker(url) : uri.AbsoluteUri;
         try
         {
             var psi = new ProcessStartInfo(launchUrl)
@@ -1020,7 +1019,7 @@ public sealed class ScannerWindow : Window
     /// launches at 0 s, 2 s and 4 s make a fourth at 5 s fail. At 10.5 s the first has aged out, so
     /// one more is allowed.
     /// </summary>
-    private static bool GlobalLaunchRateWindow()
+    private static bool TryTakeLaunchSlot()
     {
         var now = DateTime.UtcNow;
         lock (_extOpenTimes)
@@ -1051,7 +1050,7 @@ public sealed class ScannerWindow : Window
         // A window holds at most eight popups, and same-origin popups also use the shared launch
         // limit. A request over either limit is dropped. Each popup keeps its own list, so the cap
         // applies per window, not in total.
-        if (_secondaryWindows.Count >= 8 || !GlobalLaunchRateWindow())
+        if (_secondaryWindows.Count >= 8 || !TryTakeLaunchSlot())
         {
             return;
         }
