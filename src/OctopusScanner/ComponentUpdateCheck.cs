@@ -41,14 +41,14 @@ public static class ComponentUpdateCheck {
 	/// Apply_Locked reads index 0 as the newest release.
 	/// </summary>
 	private static List<(string version, DateTimeOffset time)> Releases = [];
-	private static readonly object ApprovedExceptionsLock = new();
-	private static HashSet<string> ApprovedExceptions = new(StringComparer.Ordinal);
+	private static readonly object SecurityFixReleasesLock = new();
+	private static HashSet<string> SecurityFixReleases = new(StringComparer.Ordinal);
 
 	// Bumped by Invalidate, so a check already in flight discards its result.
 	private static int Revision;
 
 	// The policy last applied, reused when the snapshot is re-evaluated.
-	private static UpdatePolicy Policy = new(14, UpdateLevel.Minor);
+	private static UpdatePolicy Policy = new(UpdatePolicy.DefaultWaitDays, UpdateLevel.Minor);
 
 	public static bool IsChecking { get; private set; }
 	public static int UnreadableCount { get; private set; }
@@ -62,8 +62,8 @@ public static class ComponentUpdateCheck {
 			HashSet<string> fixedInReleases;
 			// The set is swapped whole and never changed in place, so the captured reference can
 			// be read after the lock is released.
-			lock (ApprovedExceptionsLock) {
-				fixedInReleases = ApprovedExceptions;
+			lock (SecurityFixReleasesLock) {
+				fixedInReleases = SecurityFixReleases;
 			}
 			// True only for a security-fix release above the installed version and at or below the
 			// offered one. With 20.1.0 installed, 20.3.0 offered and a fix in 20.2.0 this is true;
@@ -152,8 +152,8 @@ public static class ComponentUpdateCheck {
 			}
 			// The set is replaced whole under its own lock rather than Gate, so readers never see
 			// a set being filled.
-			lock (ApprovedExceptionsLock) {
-				ApprovedExceptions = fixedAnywhere;
+			lock (SecurityFixReleasesLock) {
+				SecurityFixReleases = fixedAnywhere;
 			}
 			return releases;
 		} catch {
@@ -251,7 +251,7 @@ public static class ComponentUpdateCheck {
 		}
 	}
 
-	private static void DebugLoad_Locked(string a, UpdatePolicy policy) {
+	private static void DebugLoad_Locked(string scenario, UpdatePolicy policy) {
 		UnreadableCount = 0;
 		UnreachableCount = 0;
 
@@ -264,7 +264,7 @@ public static class ComponentUpdateCheck {
 			BuildRegistryInfo(StringTable.LazyString247(), StringTable.LazyString326())
 		];
 
-		if (a == StringTable.LazyString327()) {
+		if (scenario == StringTable.LazyString327()) {
 			Registry = carriers.Concat(new[] {
 				BuildRegistryInfo(StringTable.LazyString241(), StringTable.LazyString330(),
 					(StringTable.LazyString331(), 60), (StringTable.LazyString332(), 3), (StringTable.LazyString333(), 30)),
@@ -283,7 +283,7 @@ public static class ComponentUpdateCheck {
 			Checked = true;
 			NodeChecked = true;
 			IsChecking = false;
-		} else if (a == StringTable.LazyString328()) {
+		} else if (scenario == StringTable.LazyString328()) {
 			Registry = carriers.Concat(new[] {
 				BuildRegistryInfo(StringTable.LazyString248(), StringTable.LazyString335()),
 				BuildRegistryInfo(StringTable.LazyString242(), StringTable.LazyString337()),
@@ -299,7 +299,7 @@ public static class ComponentUpdateCheck {
 			Checked = true;
 			NodeChecked = true;
 			IsChecking = false;
-		} else if (a == StringTable.LazyString329()) {
+		} else if (scenario == StringTable.LazyString329()) {
 			Registry = [];
 			// Every patchable package counts as unreachable, and the release list as unread.
 			UnreachableCount = ForceUpdate.PatchableImportNames.Length;
