@@ -19,14 +19,14 @@ public static class Achievements
     public const string SecretCode = "2716057";
 
     /// <summary>
-    /// Gate guards every static field here. Public members take it and call Flush, so the first
-    /// access from any path loads the saved file.
+    /// Gate guards every static field here. Public members take it and call EnsureLoaded, so the
+    /// first access from any path loads the saved file.
     /// </summary>
     private static readonly object Gate = new();
     private static readonly Dictionary<string, DateTime> UnlockTimes = new();
     private static readonly Dictionary<string, int> Stats = new();
     /// <summary>last version a launch was recorded for - "new version" fires once per bump.</summary>
-    private static string Seen = StringTable.LazyString14();
+    private static string LastLaunchVersion = StringTable.LazyString14();
     /// <summary>Version of the running session.</summary>
     private static string ActiveVersion = StringTable.LazyString14();
     /// <summary>Version the consent prompt last appeared for.</summary>
@@ -34,8 +34,8 @@ public static class Achievements
     /// <summary>Auto-dismiss: an alert closes itself unless hovered. Off by default.</summary>
     private static bool _autoDismiss = false;
     private static bool _enabled = false;
-    private static bool _aggregateLoaded = false;
-    private static bool _aggregateLoadFailed = false;
+    private static bool _loaded = false;
+    private static bool _loadFailed = false;
     /// <summary>Secret code progress: the last digits typed, capped at the code's length.</summary>
     private static string _codeProgress = StringTable.LazyString14();
     private static bool _secretUnlocked = false;
@@ -94,7 +94,7 @@ public static class Achievements
     public static event Action<AchievementDef>? Unlocked;
 
     /// <summary>True once the secret code has been completed.</summary>
-    public static bool SecretUnlocked { get { lock (Gate) { Flush(); return _secretUnlocked; } } }
+    public static bool SecretUnlocked { get { lock (Gate) { EnsureLoaded(); return _secretUnlocked; } } }
     /// <summary>
     /// Per-scan state, held only in memory and guarded by Gate; cleared by ScanStarted, a cancel and after
     /// each result.
@@ -110,23 +110,23 @@ public static class Achievements
     // ------------------------------------------------------------------ public API
 
     /// <summary>True once the top trophy is unlocked.</summary>
-    public static bool GoldMode { get { lock (Gate) { Flush(); return UnlockTimes.ContainsKey(StringTable.LazyString13()); } } }
+    public static bool GoldMode { get { lock (Gate) { EnsureLoaded(); return UnlockTimes.ContainsKey(StringTable.LazyString13()); } } }
 
     /// <summary>When a trophy was unlocked, or null if it is still locked.</summary>
     public static DateTime? UnlockDate(string id)
     {
-        lock (Gate) { Flush(); return UnlockTimes.TryGetValue(id, out DateTime at) ? at : null; }
+        lock (Gate) { EnsureLoaded(); return UnlockTimes.TryGetValue(id, out DateTime at) ? at : null; }
     }
 
     /// <summary>How many of the defs are unlocked.</summary>
-    public static int UnlockedCount { get { lock (Gate) { Flush(); return Defs.Count(def => UnlockTimes.ContainsKey(def.Id)); } } }
+    public static int UnlockedCount { get { lock (Gate) { EnsureLoaded(); return Defs.Count(def => UnlockTimes.ContainsKey(def.Id)); } } }
 
-    public static bool Enabled { get { lock (Gate) { Flush(); return _enabled; } } }
+    public static bool Enabled { get { lock (Gate) { EnsureLoaded(); return _enabled; } } }
 
     public static void SetEnabled(bool on)
     {
         // No write when the value is unchanged.
-        lock (Gate) { Flush(); if (_enabled == on) return; _enabled = on; Save(); }
+        lock (Gate) { EnsureLoaded(); if (_enabled == on) return; _enabled = on; Save(); }
     }
 
     /// <summary>Has the consent prompt appeared for this version? Users with any unlocked
@@ -135,20 +135,20 @@ public static class Achievements
     {
         // && binds tighter than ||: a version match counts only for a non-empty version, and any
         // unlocked trophy counts as answered regardless.
-        get { lock (Gate) { Flush(); return ConsentSeen == ActiveVersion && ActiveVersion.Length > 0 || UnlockTimes.Count > 0; } }
+        get { lock (Gate) { EnsureLoaded(); return ConsentSeen == ActiveVersion && ActiveVersion.Length > 0 || UnlockTimes.Count > 0; } }
     }
     /// <summary>Record the consent choice, and mark the prompt shown for this version.</summary>
     public static void SetConsent(bool on)
     {
-        lock (Gate) { Flush(); _enabled = on; ConsentSeen = ActiveVersion; Save(); }
+        lock (Gate) { EnsureLoaded(); _enabled = on; ConsentSeen = ActiveVersion; Save(); }
     }
 
     /// <summary>Auto-dismiss: alerts close themselves unless hovered.</summary>
-    public static bool AutoDismiss { get { lock (Gate) { Flush(); return _autoDismiss; } } }
+    public static bool AutoDismiss { get { lock (Gate) { EnsureLoaded(); return _autoDismiss; } } }
 
     public static void SetAutoDismiss(bool on)
     {
-        lock (Gate) { Flush(); if (_autoDismiss == on) return; _autoDismiss = on; Save(); }
+        lock (Gate) { EnsureLoaded(); if (_autoDismiss == on) return; _autoDismiss = on; Save(); }
     }
 
     /// <summary>Reset everything to the initial state and delete the saved file.</summary>
@@ -156,12 +156,13 @@ public static class Achievements
     {
         lock (Gate)
         {
-            Flush();
-            // Flush ran first, so the old file cannot be loaded over the cleared state later.
-            // Marking the load done and clearing the failure flag lets the next save go through.
-            _aggregateLoaded = true; _aggregateLoadFailed = false;
+            EnsureLoaded();
+            // EnsureLoaded ran first, so the old file cannot be loaded over the cleared state
+            // later. Marking the load done and clearing the failure flag lets the next save go
+            // through.
+            _loaded = true; _loadFailed = false;
             UnlockTimes.Clear(); Stats.Clear(); RecentScans.Clear();
-            Seen = StringTable.LazyString14(); _enabled = false; _autoDismiss = false;
+            LastLaunchVersion = StringTable.LazyString14(); _enabled = false; _autoDismiss = false;
             // ActiveVersion is left as is, so consent for the running session still compares
             // against the launched version.
             ConsentSeen = StringTable.LazyString14(); _secretUnlocked = false; _codeProgress = StringTable.LazyString14();
@@ -182,7 +183,7 @@ public static class Achievements
         List<AchievementDef> newly = new();
         lock (Gate)
         {
-            Flush();
+            EnsureLoaded();
             _codeProgress += c;
             // Keeps only the newest digits, as many as the code has. With a three-digit code,
             // typing 1, 2, 3, 4 leaves "234", so a wrong start never needs clearing.
@@ -208,11 +209,11 @@ public static class Achievements
         FireUnlocked(newly);
     }
 
-    private static void Flush()
+    private static void EnsureLoaded()
     {
-        if (_aggregateLoaded) return; // Gate is held by every caller
-        _aggregateLoaded = true;
-        _aggregateLoadFailed = false;
+        if (_loaded) return; // Gate is held by every caller
+        _loaded = true;
+        _loadFailed = false;
         try
         {
             if (!File.Exists(PrimaryPath)) return;
@@ -222,7 +223,7 @@ public static class Achievements
                     UnlockTimes[kv.Key] = DateTime.TryParse(kv.Value, System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.RoundtripKind, out DateTime t) ? t : DateTime.Now;
             if (stored?.Counters != null) foreach (KeyValuePair<string, int> kv in stored.Counters) Stats[kv.Key] = kv.Value;
-            Seen = stored?.LastVersion ?? StringTable.LazyString14();
+            LastLaunchVersion = stored?.LastVersion ?? StringTable.LazyString14();
             _enabled = stored?.Enabled == true;
             _autoDismiss = stored?.AutoDismiss == true;
             ConsentSeen = stored?.ConsentVersion ?? StringTable.LazyString14();
@@ -239,10 +240,10 @@ public static class Achievements
         catch
         {
             // Retry the load on the next access; saving stays blocked until it succeeds.
-            _aggregateLoadFailed = true;
-            // The loaded flag stays false, so the next locked access calls Flush again and retries
-            // the read.
-            _aggregateLoaded = false;
+            _loadFailed = true;
+            // The loaded flag stays false, so the next locked access calls EnsureLoaded again and
+            // retries the read.
+            _loaded = false;
         }
     }
 
@@ -271,15 +272,15 @@ public static class Achievements
         if (Interlocked.Exchange(ref _pendingSave, 0) == 0) return;
         lock (Gate)
         {
-            Flush();
+            EnsureLoaded();
             // While the last load has failed for a reason other than bad JSON, nothing is written,
             // so an unreadable but intact file is never replaced by the empty in-memory state.
-            if (_aggregateLoadFailed) return;
+            if (_loadFailed) return;
             SaveData stored = new()
             {
                 UnlockDates = UnlockTimes.ToDictionary(kv => kv.Key, kv => kv.Value.ToString("o")),
                 Counters = new Dictionary<string, int>(Stats),
-                LastVersion = Seen, Enabled = _enabled, AutoDismiss = _autoDismiss, ConsentVersion = ConsentSeen, SecretUnlocked = _secretUnlocked
+                LastVersion = LastLaunchVersion, Enabled = _enabled, AutoDismiss = _autoDismiss, ConsentVersion = ConsentSeen, SecretUnlocked = _secretUnlocked
             };
             try
             {
@@ -338,7 +339,7 @@ public static class Achievements
     private static void FireUnlocked(string id)
     {
         List<AchievementDef> newly = new();
-        lock (Gate) { Flush(); Earn(id, newly); }
+        lock (Gate) { EnsureLoaded(); Earn(id, newly); }
         // Listeners run after the lock is released, so a handler that waits on another thread
         // which needs Gate cannot deadlock.
         FireUnlocked(newly);
@@ -354,15 +355,15 @@ public static class Achievements
         {
             // The session version is set before the enabled check so the consent logic sees it
             // even with trophies off.
-            Flush(); ActiveVersion = version;               // the whole session's version
+            EnsureLoaded(); ActiveVersion = version;               // the whole session's version
             if (!_enabled) return;                    // off = nothing recorded or shown
             Stats[StringTable.LazyString18()] = Stats.GetValueOrDefault(StringTable.LazyString18()) + 1;
             if (Stats[StringTable.LazyString18()] >= 10) Earn(StringTable.LazyString19(), newly);
             if (Stats[StringTable.LazyString18()] >= 50) Earn(StringTable.LazyString20(), newly);
             // With no recorded version there is nothing to compare against, so that launch does
-            // not count as an update. Seen is updated only after the comparison.
-            if (!string.IsNullOrEmpty(Seen) && Seen != version) Earn(StringTable.LazyString21(), newly);
-            Seen = version;
+            // not count as an update. LastLaunchVersion is updated only after the comparison.
+            if (!string.IsNullOrEmpty(LastLaunchVersion) && LastLaunchVersion != version) Earn(StringTable.LazyString21(), newly);
+            LastLaunchVersion = version;
             DateTime now = DateTime.Now;
             // Local date, checked only at launch.
             if (now.Month == 1 && now.Day == 19) Earn(StringTable.LazyString22(), newly);
@@ -393,7 +394,7 @@ public static class Achievements
         List<AchievementDef> newly = new();
         lock (Gate)
         {
-            Flush();
+            EnsureLoaded();
             // Counting stops once the trophy is held, so the counter does not grow further.
             if (!_enabled || UnlockTimes.ContainsKey(StringTable.LazyString31())) return;
             Stats[StringTable.LazyString32()] = Stats.GetValueOrDefault(StringTable.LazyString32()) + 1;
@@ -404,10 +405,10 @@ public static class Achievements
     }
 
     /// <summary>Resistance was reported during the current scan. Claimed at scan end, not here.</summary>
-    public static void ResistanceSeen() { lock (Gate) { Flush(); ScanResistance = true; } }
+    public static void ResistanceSeen() { lock (Gate) { EnsureLoaded(); ScanResistance = true; } }
 
     /// <summary>The current scan fell back from XLSX to CSV.</summary>
-    public static void CsvFallbackSeen() { lock (Gate) { Flush(); ScanCsvFallback = true; } }
+    public static void CsvFallbackSeen() { lock (Gate) { EnsureLoaded(); ScanCsvFallback = true; } }
 
     /// <summary>Records peak memory use of the current scan.</summary>
     public static void RamSample(double mb) { lock (Gate) { if (mb > ScanPeakMb) ScanPeakMb = mb; } }
@@ -415,7 +416,7 @@ public static class Achievements
     /// <summary>A new scan started: clears the per-scan state.</summary>
     public static void ScanStarted()
     {
-        lock (Gate) { Flush(); ScanPeakMb = 0; ScanResistance = false; ScanCsvFallback = false; }
+        lock (Gate) { EnsureLoaded(); ScanPeakMb = 0; ScanResistance = false; ScanCsvFallback = false; }
     }
 
     /// <summary>The user ended the scan.</summary>
@@ -424,7 +425,7 @@ public static class Achievements
         List<AchievementDef> newly = new();
         lock (Gate)
         {
-            Flush();
+            EnsureLoaded();
             // A cancelled scan has no result, so its per-scan state is dropped here; its time
             // still counts toward the running total.
             ScanPeakMb = 0; ScanResistance = false; ScanCsvFallback = false;
@@ -477,7 +478,7 @@ public static class Achievements
         List<AchievementDef> newly = new();
         lock (Gate)
         {
-            Flush();
+            EnsureLoaded();
             if (!_enabled) return;     // trophy concept switched off
             Stats[StringTable.LazyString48()] = Stats.GetValueOrDefault(StringTable.LazyString48()) + 1;
             // Negative durations are clamped so the running total never goes down.
@@ -553,9 +554,9 @@ public static class Achievements
     }
 
     /// <summary>
-    /// Every member is nullable so a file missing a field still deserializes; Flush maps null to
-    /// the default through "== true" and "??". Property names are the JSON keys, so renaming one
-    /// drops that value from existing files.
+    /// Every member is nullable so a file missing a field still deserializes; EnsureLoaded maps
+    /// null to the default through "== true" and "??". Property names are the JSON keys, so
+    /// renaming one drops that value from existing files.
     /// </summary>
     private sealed class SaveData
     {
