@@ -48,7 +48,6 @@ public static class UpdateLevels
     {
         int[]? f = SemVer.Parse(from);
         int[]? t = SemVer.Parse(to);
-        // This line's existing comment covers it.
         if (f is null || t is null) return UpdateLevel.Major; // not a version we can read — don't guess it's safe
         // A downgrade is judged by the same distance as an upgrade, since only inequality is
         // tested.

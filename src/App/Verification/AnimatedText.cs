@@ -52,13 +52,13 @@ namespace App.Verification
                 var height = (cell.ActualHeight > 0 ? cell.ActualHeight : 40) * 0.3;
                 // The last child is the newest character. Earlier ones may still be fading out
                 // after a quick run of updates.
-                var old_char = cell.Children.Count > 0 ? cell.Children[cell.Children.Count - 1] as TextBlock : null;
-                var new_char = MakeBlock(text[i]);
-                cell.Children.Add(new_char);
-                Animate(new_char, -height, 0, 0, 1, null);
+                var oldChar = cell.Children.Count > 0 ? cell.Children[cell.Children.Count - 1] as TextBlock : null;
+                var newChar = MakeBlock(text[i]);
+                cell.Children.Add(newChar);
+                Animate(newChar, -height, 0, 0, 1, null);
                 // The new character drops in from above while the old one slides down and fades
                 // out. The old one is removed when its fade completes, so cells do not pile up.
-                if (old_char is not null) Animate(old_char, 0, height, 1, 0, () => cell.Children.Remove(old_char));
+                if (oldChar is not null) Animate(oldChar, 0, height, 1, 0, () => cell.Children.Remove(oldChar));
             }
         }
 

@@ -94,7 +94,7 @@ namespace App.Verification
             // The refresh rate applies only when the animation has no local DesiredFrameRate, so
             // an explicit rate always wins. A null animation is passed through and removes any
             // running animation on dp.
-            if (animation is not null && animation.ReadLocalValue(System.Windows.Media.Animation.Timeline.DesiredFrameRateProperty) == DependencyProperty.UnsetValue) System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(animation, (int?)GetRefreshRate());
+            if (animation is not null && animation.ReadLocalValue(System.Windows.Media.Animation.Timeline.DesiredFrameRateProperty) == DependencyProperty.UnsetValue) System.Windows.Media.Animation.Timeline.SetDesiredFrameRate(animation, GetRefreshRate());
             target.BeginAnimation(dp, animation);
         }
     }

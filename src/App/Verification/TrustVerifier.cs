@@ -14,7 +14,7 @@ internal static class TrustVerifier {
   private const uint CacheOnlyUrlRetrieval = 4096u;
 
   [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", ExactSpelling = true, CharSet = CharSet.Unicode)]
-  private static extern int WinVerifyTrust(nint p0, [MarshalAs(UnmanagedType.LPStruct)] Guid p1, nint p2);
+  private static extern int WinVerifyTrust(nint hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, nint trustData);
 
   public static int VerifyFile(string path) {
     int result = VerifyFile(path, revocationCheck: true);
@@ -45,15 +45,14 @@ internal static class TrustVerifier {
         StateAction = 1u,
         ProviderFlags = revocationCheck ? CacheOnlyUrlRetrieval : 0u
       };
-      var data = trustData;
-      Marshal.StructureToPtr(data, trustDataPtr, fDeleteOld: false);
+      Marshal.StructureToPtr(trustData, trustDataPtr, fDeleteOld: false);
       // -1 as the window handle shows no UI.
       int result = WinVerifyTrust(new IntPtr(-1), VerifyActionId, trustDataPtr);
       // Read the block back because the verify call writes StateData; the close call needs that
       // handle, or the verification state leaks.
-      data = Marshal.PtrToStructure<TrustData>(trustDataPtr);
-      data.StateAction = 2u;
-      Marshal.StructureToPtr(data, trustDataPtr, fDeleteOld: false);
+      trustData = Marshal.PtrToStructure<TrustData>(trustDataPtr);
+      trustData.StateAction = 2u;
+      Marshal.StructureToPtr(trustData, trustDataPtr, fDeleteOld: false);
       WinVerifyTrust(new IntPtr(-1), VerifyActionId, trustDataPtr);
       return result;
     } finally {
