@@ -30,7 +30,7 @@ public static class Achievements
     /// <summary>Version of the running session.</summary>
     private static string ActiveVersion = StringTable.LazyString14();
     /// <summary>Version the consent prompt last appeared for.</summary>
-    private static string ConsentSeen = StringTable.LazyString14();
+    private static string ConsentPromptVersion = StringTable.LazyString14();
     /// <summary>Auto-dismiss: an alert closes itself unless hovered. Off by default.</summary>
     private static bool _autoDismiss = false;
     private static bool _enabled = false;
@@ -135,12 +135,12 @@ public static class Achievements
     {
         // && binds tighter than ||: a version match counts only for a non-empty version, and any
         // unlocked trophy counts as answered regardless.
-        get { lock (Gate) { EnsureLoaded(); return ConsentSeen == ActiveVersion && ActiveVersion.Length > 0 || UnlockTimes.Count > 0; } }
+        get { lock (Gate) { EnsureLoaded(); return ConsentPromptVersion == ActiveVersion && ActiveVersion.Length > 0 || UnlockTimes.Count > 0; } }
     }
     /// <summary>Record the consent choice, and mark the prompt shown for this version.</summary>
     public static void SetConsent(bool on)
     {
-        lock (Gate) { EnsureLoaded(); _enabled = on; ConsentSeen = ActiveVersion; Save(); }
+        lock (Gate) { EnsureLoaded(); _enabled = on; ConsentPromptVersion = ActiveVersion; Save(); }
     }
 
     /// <summary>Auto-dismiss: alerts close themselves unless hovered.</summary>
@@ -165,7 +165,7 @@ public static class Achievements
             LastLaunchVersion = StringTable.LazyString14(); _enabled = false; _autoDismiss = false;
             // ActiveVersion is left as is, so consent for the running session still compares
             // against the launched version.
-            ConsentSeen = StringTable.LazyString14(); _secretUnlocked = false; _codeProgress = StringTable.LazyString14();
+            ConsentPromptVersion = StringTable.LazyString14(); _secretUnlocked = false; _codeProgress = StringTable.LazyString14();
             // Stops the queued debounced write and clears its flag so it does not write the file
             // back after the delete.
             SaveTimer?.Change(Timeout.Infinite, Timeout.Infinite);
@@ -226,7 +226,7 @@ public static class Achievements
             LastLaunchVersion = stored?.LastVersion ?? StringTable.LazyString14();
             _enabled = stored?.Enabled == true;
             _autoDismiss = stored?.AutoDismiss == true;
-            ConsentSeen = stored?.ConsentVersion ?? StringTable.LazyString14();
+            ConsentPromptVersion = stored?.ConsentVersion ?? StringTable.LazyString14();
             _secretUnlocked = stored?.SecretUnlocked == true;
         }
         catch (JsonException)
@@ -280,7 +280,7 @@ public static class Achievements
             {
                 UnlockDates = UnlockTimes.ToDictionary(kv => kv.Key, kv => kv.Value.ToString("o")),
                 Counters = new Dictionary<string, int>(Stats),
-                LastVersion = LastLaunchVersion, Enabled = _enabled, AutoDismiss = _autoDismiss, ConsentVersion = ConsentSeen, SecretUnlocked = _secretUnlocked
+                LastVersion = LastLaunchVersion, Enabled = _enabled, AutoDismiss = _autoDismiss, ConsentVersion = ConsentPromptVersion, SecretUnlocked = _secretUnlocked
             };
             try
             {
