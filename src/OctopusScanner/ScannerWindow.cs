@@ -238,7 +238,7 @@ public sealed class ScannerWindow : Window
 
         try
         {
-            var env = await Create();
+            var env = await GetOrCreateEnvironment();
             // The window may close while the environment is created. Stopping here avoids
             // initialising a control that OnClosed disposes.
             if (_shuttingDown)
@@ -358,7 +358,7 @@ public sealed class ScannerWindow : Window
         AppFolders.DataRoot,
         StringTable.RuntimeFolderName());
 
-    private static Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> Create()
+    private static Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> GetOrCreateEnvironment()
     {
         // Returns the pending or finished creation, so all windows share one environment. A
         // faulted or cancelled task is replaced, so the next window retries.
@@ -418,8 +418,8 @@ public sealed class ScannerWindow : Window
     /// </summary>
     public static void ResetInterfaceData(ScannerWindow open)
     {
-        // Clearing the cached environment first makes the next Create build a new one, and that
-        // new one waits on the task stored here.
+        // Clearing the cached environment first makes the next GetOrCreateEnvironment build a new
+        // one, and that new one waits on the task stored here.
         _envFlight = null;
         _resetTask = ResetRuntimeData(open);
     }
